@@ -29,7 +29,7 @@ public sealed class LibraryCatalog(
         IProgress<LibraryScanProgress>? progress, CancellationToken token, bool refresh = false,
         bool checkForChanges = false)
     {
-        var location = await storage.EnsureLocationAsync(root, token).ConfigureAwait(false);
+        var location = await storage.RegisterAsync(root).ConfigureAwait(false);
         LibrarySnapshot? previous = null;
 
         var incrementalError = default(Exception?);
@@ -38,7 +38,7 @@ public sealed class LibraryCatalog(
             await metadataGate.WaitAsync(token).ConfigureAwait(false);
             try
             {
-                previous = await index.ReadSnapshotAsync(location.DatabasePath, token).ConfigureAwait(false);
+                previous = await index.LoadAsync(location.DatabasePath, location.LibraryPath, token).ConfigureAwait(false);
                 // Without checkForChanges a stored snapshot is returned without touching the disk;
                 // an empty library sets the second flag.
                 if (previous is not null && !checkForChanges)
@@ -59,11 +59,20 @@ public sealed class LibraryCatalog(
         }
 
         // The scan runs outside the gate so slow disk work does not block other index users.
-        var snapshot = await scanner.ScanAsync(location, progress, token).ConfigureAwait(false);
+        var snapshot = await scanner.ScanAsync(location.LibraryPath, progress, token).ConfigureAwait(false);
         await metadataGate.WaitAsync(token).ConfigureAwait(false);
         try
         {
-            snapshot = await index.ReplaceSnapshotAsync(location.DatabasePath, snapshot, token).ConfigureAwait(false);
+            // The index does not store the scan's own diagnostics, so they are carried over to the
+            // snapshot as it is stored.
+            await index.SaveAsync(location.DatabasePath, location.LibraryPath, snapshot, token, rebuild: incrementalError is not null).ConfigureAwait(false);
+            snapshot = (await index.LoadAsync(location.DatabasePath, location.LibraryPath, token).ConfigureAwait(false))! with
+            {
+                UncheckedPaths = snapshot.UncheckedPaths,
+                SkippedEntries = snapshot.SkippedEntries,
+                SkippedDetails = snapshot.SkippedDetails,
+                DiagnosticsWarning = snapshot.DiagnosticsWarning
+            };
         }
         finally
         {
@@ -119,7 +128,7 @@ public sealed class LibraryCatalog(
                 return snapshot.Photos.Count == 0 ? new LibraryLoadResult(snapshot, true) : new LibraryLoadResult(snapshot);
         }
 
-        progress?.Report(new LibraryScanProgress(snapshot.Photos.Count, snapshot.Albums.Count, null));
+        progress?.Report(new LibraryScanProgress(snapshot.Albums.Count, snapshot.Photos.Count, snapshot.SkippedEntries));
 
         // A write failure falls back to the previous snapshot only when one exists; otherwise the
         // exception propagates.

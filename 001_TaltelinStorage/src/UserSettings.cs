@@ -10,7 +10,7 @@ public sealed record UserSettings(
     bool AlwaysChooseLibrary = false,
     PhotoViewMode ViewMode = PhotoViewMode.Grid,
     int ThumbnailSize = 2,
-    PhotoSortField SortField = PhotoSortField.DateTaken,
+    PhotoSortField SortField = PhotoSortField.Date,
     PhotoSortDirection SortDirection = PhotoSortDirection.Descending,
     PhotoSortDirection AlbumSortDirection = PhotoSortDirection.Descending,
     string ExportFolder = "",

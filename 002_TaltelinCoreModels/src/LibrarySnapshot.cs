@@ -35,4 +35,14 @@ public sealed record LibrarySnapshot(
     /// Gets the album directories that were not checked for this snapshot, if any.
     /// </summary>
     public IReadOnlyList<string>? UncheckedPaths { get; init; }
+
+    /// <summary>
+    /// Gets the number of photos in the snapshot.
+    /// </summary>
+    public int PhotoCount => Photos.Count;
+
+    /// <summary>
+    /// Gets the bytes of the distinct photo files; paths are compared ignoring case.
+    /// </summary>
+    public long UniqueByteCount => Photos.DistinctBy(photo => photo.FilePath, StringComparer.OrdinalIgnoreCase).Sum(photo => photo.FileSize ?? 0);
 }
