@@ -1762,7 +1762,7 @@ public sealed partial class MainViewModel : ViewModelBase
                     ? "De originele foto's, favorieten en overige gegevens blijven behouden."
                     : "De originele foto's, bewerkingen en overige gegevens blijven behouden.",
                 label,
-                changes.Length > 0);
+                changes.Length > 0, []);
             if (!confirm(confirmation) || changes.Length == 0 || cancellation.IsCancellationRequested)
                 return false;
             // The selection was captured before confirmation. If the library, the offline state,

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Security;
 using Taltelin.Core.Models;
 using Taltelin.Storage;

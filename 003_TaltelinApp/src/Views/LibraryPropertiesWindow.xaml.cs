@@ -3,6 +3,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using Taltelin.App.ViewModels;
+using Taltelin.App.ViewModels.Settings;
 
 namespace Taltelin.App.Views;
 
