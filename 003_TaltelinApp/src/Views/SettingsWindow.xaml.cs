@@ -19,6 +19,7 @@ public partial class SettingsWindow : Window
         this.chooseLibrary = chooseLibrary;
         DataContext = model;
         Loaded += async (_, _) => await RefreshLibraryAsync();
+        // Not disposed: a library still opening after the chooser may refresh once the window has closed.
         Closed += (_, _) => closing.Cancel();
     }
 
