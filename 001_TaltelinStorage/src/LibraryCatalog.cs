@@ -59,25 +59,7 @@ public sealed class LibraryCatalog(
         }
 
         // The scan runs outside the gate so slow disk work does not block other index users.
-        var snapshot = await scanner.ScanAsync(location.LibraryPath, progress, token).ConfigureAwait(false);
-        await metadataGate.WaitAsync(token).ConfigureAwait(false);
-        try
-        {
-            // The index does not store the scan's own diagnostics, so they are carried over to the
-            // snapshot as it is stored.
-            await index.SaveAsync(location.DatabasePath, location.LibraryPath, snapshot, token, rebuild: incrementalError is not null).ConfigureAwait(false);
-            snapshot = (await index.LoadAsync(location.DatabasePath, location.LibraryPath, token).ConfigureAwait(false))! with
-            {
-                UncheckedPaths = snapshot.UncheckedPaths,
-                SkippedEntries = snapshot.SkippedEntries,
-                SkippedDetails = snapshot.SkippedDetails,
-                DiagnosticsWarning = snapshot.DiagnosticsWarning
-            };
-        }
-        finally
-        {
-            metadataGate.Release();
-        }
+        var snapshot = await scanner.ScanAsync(location.LibraryPath, progress, token, previous).ConfigureAwait(false);
         string? incrementalMessage = incrementalError is null
             ? null
             : "De incrementele bestandslijst kon niet worden gebruikt; Taltelin heeft de index opnieuw opgebouwd: "
@@ -122,11 +104,30 @@ public sealed class LibraryCatalog(
                         Albums = [.. previous.Albums]
                     }, false, $"Taltelin heeft {diskCount} van {previous.PhotoCount} foto's in deze maplocatie gevonden. Mogelijk is de USB-schijf niet volledig beschikbaar; gebruik Vernieuwen als deze inhoud correct is.");
             }
-
-            // Unchanged content skips the metadata repair entirely.
-            if (!refresh && SameContent(previous, snapshot))
-                return snapshot.Photos.Count == 0 ? new LibraryLoadResult(snapshot, true) : new LibraryLoadResult(snapshot);
         }
+
+        // The index is replaced only once the scan is accepted, so a fallback above keeps it.
+        await metadataGate.WaitAsync(token).ConfigureAwait(false);
+        try
+        {
+            // The index does not store the scan's own diagnostics, so they are carried over to the
+            // snapshot as it is stored.
+            await index.SaveAsync(location.DatabasePath, location.LibraryPath, snapshot, token, rebuild: incrementalError is not null).ConfigureAwait(false);
+            snapshot = (await index.LoadAsync(location.DatabasePath, location.LibraryPath, token).ConfigureAwait(false))! with
+            {
+                UncheckedPaths = snapshot.UncheckedPaths,
+                SkippedEntries = snapshot.SkippedEntries,
+                SkippedDetails = snapshot.SkippedDetails,
+                DiagnosticsWarning = snapshot.DiagnosticsWarning
+            };
+        }
+        finally
+        {
+            metadataGate.Release();
+        }
+        // Unchanged content skips the metadata repair entirely.
+        if (previous is not null && !refresh && SameContent(previous, snapshot))
+            return snapshot.Photos.Count == 0 ? new LibraryLoadResult(snapshot, true) : new LibraryLoadResult(snapshot);
 
         progress?.Report(new LibraryScanProgress(snapshot.Albums.Count, snapshot.Photos.Count, snapshot.SkippedEntries));
 

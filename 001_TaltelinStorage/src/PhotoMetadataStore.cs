@@ -111,10 +111,12 @@ public sealed partial class PhotoMetadataStore
             if (metadata.Count == 0) index.Remove(photoName);
             else if (metadata.Parent is null) index[photoName] = metadata;
         }
+        // The index is keyed by full path, so afterSave gets the saved metadata by path.
+        var savedPaths = saved.ToDictionary(item => Path.Combine(directory, item.Key), item => item.Value, StringComparer.OrdinalIgnoreCase);
         // With no file and nothing to store, no file is created, though afterSave still runs.
         if (original is null && index.Count == 0)
         {
-            if (afterSave is not null) await afterSave(saved, token).ConfigureAwait(false);
+            if (afterSave is not null) await afterSave(savedPaths, token).ConfigureAwait(false);
             return saved;
         }
         // A unique sibling name keeps the final Move or Replace on the same volume.
@@ -140,7 +142,7 @@ public sealed partial class PhotoMetadataStore
             else File.Replace(temporary, path, null);
         }
         finally { if (File.Exists(temporary)) File.Delete(temporary); }
-        if (afterSave is not null) await afterSave(saved, token).ConfigureAwait(false);
+        if (afterSave is not null) await afterSave(savedPaths, token).ConfigureAwait(false);
         return saved;
         }, token);
     }
