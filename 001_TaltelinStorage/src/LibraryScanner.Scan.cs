@@ -69,12 +69,13 @@ public sealed partial class LibraryScanner
             }
             if (files.Count == 0) return;
 
+            // Without a file, or with one that cannot be read, the photos keep the favourites and
+            // edits they had, as the catalog's metadata check expects.
             IReadOnlyDictionary<string, PhotoMetadata>? saved;
-            try { saved = metadata.ReadMetadata(folder.FullName, token); }
+            try { saved = metadata.ReadExistingMetadata(folder.FullName, token); }
             catch (Exception error) when (IsFileAccessError(error) || error is InvalidDataException)
             {
                 token.ThrowIfCancellationRequested();
-                // Without a readable file the photos keep the favourites and edits they had.
                 Skip(Path.Combine(folder.FullName, PhotoMetadataStore.FileName), "Metadata lezen", error,
                     "Het metadata-bestand kon niet worden gelezen.");
                 saved = null;
