@@ -62,10 +62,7 @@ public sealed partial class MainViewModel
             var store = new PhotoMetadataStore();
             ConfigureMetadataSaving(new PhotoMetadataSaveQueue(
                 (directory, changes, saveToken) => store.SaveAsync(directory, changes,
-                    // The index is keyed by full path, the metadata file by file name.
-                    (saved, indexToken) => new LibraryIndex().UpdatePhotoEditsAsync(database,
-                        saved.ToDictionary(item => Path.Combine(directory, item.Key), item => item.Value,
-                            StringComparer.OrdinalIgnoreCase), indexToken),
+                    (saved, indexToken) => new LibraryIndex().UpdatePhotoEditsAsync(database, saved, indexToken),
                     saveToken),
                 PhotoMetadataSaveQueue.SaveDelayMilliseconds));
             thumbnails = loader;
