@@ -51,9 +51,9 @@ public static class CropGeometry
         if (handle == CropHandle.Move)
             return new(Math.Clamp(crop.X + dx, 0, 1 - crop.Width), Math.Clamp(crop.Y + dy, 0, 1 - crop.Height), crop.Width, crop.Height);
         var movesLeft = handle is CropHandle.Left or CropHandle.TopLeft or CropHandle.BottomLeft;
-        var movesRight = handle is CropHandle.Right or CropHandle.TopRight or CropHandle.BottomRight;
+        var movesRight = handle is CropHandle.Right or CropHandle.TopRight or CropHandle.BottomRight or CropHandle.None;
         var movesTop = handle is CropHandle.Top or CropHandle.TopLeft or CropHandle.TopRight;
-        var movesBottom = handle is CropHandle.Bottom or CropHandle.BottomLeft or CropHandle.BottomRight;
+        var movesBottom = handle is CropHandle.Bottom or CropHandle.BottomLeft or CropHandle.BottomRight or CropHandle.None;
         // The minimum size never exceeds the current size, so a crop that is already tiny is not
         // forced to grow.
         var min = Math.Min(.02, crop.Width);
@@ -86,4 +86,5 @@ public static class CropGeometry
         return new(Math.Clamp(movesLeft ? anchorX - width : movesRight ? anchorX : anchorX - width / 2, 0, 1 - width), Math.Clamp(movesTop ? anchorY - height : movesBottom ? anchorY : anchorY - height / 2, 0, 1 - height), width, height);
     }
 }
-public enum CropHandle { Move, Left, Right, Top, Bottom, TopLeft, TopRight, BottomLeft, BottomRight }
+/// <summary>None is the keyboard's handle (Alt+arrow): it resizes the crop from its bottom-right corner.</summary>
+public enum CropHandle { Move, Left, Right, Top, Bottom, TopLeft, TopRight, BottomLeft, BottomRight, None }
