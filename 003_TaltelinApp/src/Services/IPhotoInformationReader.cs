@@ -8,5 +8,5 @@ namespace Taltelin.App.Services;
 /// </summary>
 internal interface IPhotoInformationReader
 {
-    Task<PhotoInformation> ReadAsync(Photo photo, CancellationToken token);
+    Task<PhotoInformation?> ReadAsync(Photo photo, CancellationToken token);
 }
