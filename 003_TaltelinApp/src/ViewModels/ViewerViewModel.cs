@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Media;
@@ -331,7 +332,19 @@ public sealed partial class ViewerViewModel : ViewModelBase
         UpdateCommands();
     }
 
-    partial void OnCurrentPhotoChanged(PhotoViewModel? value) => UpdateCommands();
+    // CanModify can return after SetLibraryRefreshing(false) (an export ends that way), so it is followed too.
+    partial void OnCurrentPhotoChanged(PhotoViewModel? oldValue, PhotoViewModel? newValue)
+    {
+        if (oldValue is not null) oldValue.PropertyChanged -= CurrentPhotoChanged;
+        if (newValue is not null) newValue.PropertyChanged += CurrentPhotoChanged;
+        UpdateCommands();
+    }
+
+    private void CurrentPhotoChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(PhotoViewModel.CanModify)) UpdateCommands();
+    }
+
     partial void OnIsEditingChanged(bool value) => UpdateCommands();
 
     private void UpdateCommands()
