@@ -29,6 +29,8 @@ public class LibraryCatalogTests
         Assert.Equal(["a.jpg", "b.JPEG", "c.jpg", "d.jpg"], first.Snapshot.Photos.Select(photo => photo.FileName).Order());
         Assert.Equal("2023-05-14 Trip", first.Snapshot.Photos.Single(photo => photo.FileName == "c.jpg").Album.Name);
         Assert.Equal(["a.jpg"], first.Snapshot.Photos.Where(photo => photo.IsFavorite).Select(photo => photo.FileName));
+        Assert.All(first.Snapshot.Photos, photo => Assert.Equal((photo.FilePath, photo.FilePath, File.GetLastWriteTime(photo.FilePath), (long?)new FileInfo(photo.FilePath).Length),
+            (photo.ThumbnailUri, photo.SourceUri, photo.TakenAt, photo.FileSize)));
 
         temp.File("Fotos/Zomer/e.jpg");
         Assert.Equal(4, (await catalog.OpenAsync(root, null, default)).Snapshot.PhotoCount);
@@ -74,7 +76,9 @@ public class LibraryCatalogTests
         Assert.Contains(snapshot.Photos, photo => photo.FilePath == hidden);
         Assert.True(snapshot.Photos.Single(photo => photo.FileName == "a.jpg").IsFavorite);
         Assert.Equal(new LibraryScanProgress(1, 4, 0), reported[0]);
-        Assert.Equal(5, (await catalog.OpenAsync(root, null, default)).Snapshot.PhotoCount);
+        var stored = (await catalog.OpenAsync(root, null, default)).Snapshot;
+        Assert.Equal(5, stored.PhotoCount);
+        Assert.Equal(snapshot.SkippedDetails, stored.SkippedDetails);
     }
 
     [Fact]

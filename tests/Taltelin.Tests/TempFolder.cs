@@ -7,7 +7,8 @@ internal sealed class TempFolder : IDisposable
 {
     public string Root { get; } = Directory.CreateTempSubdirectory("taltelin-").FullName;
 
-    public string Combine(string relative) => Path.Combine(Root, relative);
+    /// <summary>Full, so the separators match the paths the scanner reports on Windows too.</summary>
+    public string Combine(string relative) => Path.GetFullPath(Path.Combine(Root, relative));
 
     /// <summary>Writes a file (JPEG content does not matter: the scanner does not decode it).</summary>
     public string File(string relative, string content = "jpeg")
