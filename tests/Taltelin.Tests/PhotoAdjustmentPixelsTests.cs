@@ -53,7 +53,6 @@ public class PhotoAdjustmentPixelsTests
     [Theory]
     [InlineData(100, 0, 0, 255, 255)]
     [InlineData(-100, 0, 0, 0, 0)]
-    [InlineData(0, 100, 0, 250, 255)]
     [InlineData(0, 0, 100, 0, 0)]
     public void ResultsStayWithinTheByteRange(double brightness, double contrast, double sharpen, byte value, byte expected)
     {

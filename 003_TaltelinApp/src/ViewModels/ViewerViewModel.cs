@@ -141,7 +141,8 @@ public sealed partial class ViewerViewModel : ViewModelBase
 
     /// <summary>
     /// Takes the refiltered or resorted sequence. A current photo that left it gives way to its nearest
-    /// old neighbour still visible, the next one first; without one the viewer closes.
+    /// old neighbour still visible, the next one first; without one the viewer closes. A refresh brings
+    /// new view models, so photos are matched by path and the current one moves to its new model.
     /// </summary>
     public async Task ReconcileAsync(IEnumerable<PhotoViewModel> sequence)
     {
@@ -152,10 +153,10 @@ public sealed partial class ViewerViewModel : ViewModelBase
             UpdateCommands();
             return;
         }
-        var visible = this.sequence.ToHashSet();
+        var visible = this.sequence.DistinctBy(photo => photo.Model.FilePath).ToDictionary(photo => photo.Model.FilePath);
         var index = previous.IndexOf(current);
-        var neighbour = previous.Skip(index + 1).Concat(previous.Take(Math.Max(0, index)).Reverse())
-            .FirstOrDefault(visible.Contains);
+        var neighbour = previous.Skip(index + 1).Concat(previous.Take(Math.Max(0, index)).Reverse()).Prepend(current)
+            .Select(photo => visible.GetValueOrDefault(photo.Model.FilePath)).FirstOrDefault(photo => photo is not null);
         if (neighbour is null) Close();
         else await ShowAsync(neighbour);
     }
