@@ -80,12 +80,8 @@ public sealed partial class MainViewModel
                 IsApplyingRefresh = false;
             }
             // A refresh keeps the viewer open; it is reconciled once, after the selection is restored.
-            // The refresh brings new photo objects, so the photo shown is found again by its path.
             if (refresh && IsViewerOpen)
-                _ = Viewer.CurrentPhoto is { } shown && Photos.Cast<PhotoViewModel>().FirstOrDefault(photo =>
-                        string.Equals(photo.Model.FilePath, shown.Model.FilePath, StringComparison.OrdinalIgnoreCase)) is { } same
-                    ? Viewer.OpenAsync(same, Photos.Cast<PhotoViewModel>())
-                    : Viewer.ReconcileAsync(Photos.Cast<PhotoViewModel>());
+                _ = Viewer.ReconcileAsync(Photos.Cast<PhotoViewModel>());
             LibraryMessage = offline ? OfflineMessage : result.Information ?? "";
             // A refresh keeps the watcher and the changes recorded while it ran.
             if (!refresh)
