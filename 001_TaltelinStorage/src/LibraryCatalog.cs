@@ -69,13 +69,13 @@ public sealed class LibraryCatalog(
         {
             // Entries under paths the scan could not check are carried over from the previous
             // snapshot.
+            var scanned = snapshot;
             snapshot = RetainUnchecked(snapshot, previous);
             if (!refresh)
             {
-                // Retained entries are excluded, so diskCount counts only photos the scan actually
-                // found.
-                var paths = snapshot.UncheckedPaths.ToHashSet(StringComparer.OrdinalIgnoreCase);
-                var diskCount = snapshot.Photos.Count(photo => !paths.Contains(photo.FilePath));
+                // Retained entries are excluded, so diskCount and the unique bytes count only
+                // photos the scan actually found.
+                var diskCount = scanned.Photos.Count;
                 if (diskCount == 0)
                     return new LibraryLoadResult(previous with
                     {
@@ -88,7 +88,7 @@ public sealed class LibraryCatalog(
                 // triggers the same fallback.
                 if (diskCount * 100L < previous.Photos.Count * 75L ||
                     previous is { UniqueByteCount: > 0 } &&
-                    snapshot.UniqueByteCount * 100L < previous.UniqueByteCount * 75L)
+                    scanned.UniqueByteCount * 100L < previous.UniqueByteCount * 75L)
                     return new LibraryLoadResult(previous with
                     {
                         Photos = [.. previous.Photos],

@@ -324,8 +324,9 @@ public sealed partial class LibraryIndex
                 upsertPhoto.Parameters[10].Value = photo.HasLocation ? photo.Latitude!.Value : DBNull.Value;
                 upsertPhoto.Parameters[11].Value = photo.HasLocation ? photo.Longitude!.Value : DBNull.Value;
                 upsertPhoto.Parameters[12].Value = photo.GpsRead;
-                upsertPhoto.Parameters[13].Value = photo.PixelWidth ?? (object)DBNull.Value;
-                upsertPhoto.Parameters[14].Value = photo.PixelHeight ?? (object)DBNull.Value;
+                // Non-positive sizes are sent as NULL so the CHECK(PixelWidth>0) holds.
+                upsertPhoto.Parameters[13].Value = photo.PixelWidth is > 0 ? photo.PixelWidth.Value : DBNull.Value;
+                upsertPhoto.Parameters[14].Value = photo.PixelHeight is > 0 ? photo.PixelHeight.Value : DBNull.Value;
                 upsertPhoto.ExecuteNonQuery();
             }
         }

@@ -151,9 +151,10 @@ public sealed class PhotoMetadataSaveQueue : IDisposable
                 // Raised outside the lock, and only after a successful save.
                 StateChanged?.Invoke(this, EventArgs.Empty);
             }
-            catch (Exception exception)
+            catch (Exception exception) when (exception is not OperationCanceledException || !token.IsCancellationRequested)
             {
-                // Pending is left untouched, so the next timer or flush retries the whole batch.
+                // Pending is left untouched, so the next timer or flush retries the whole batch. A
+                // cancelled save is no error: the change or flush that cancelled it saves again.
                 lock (sync) folder.Error = exception;
             }
         }

@@ -4,7 +4,7 @@ namespace Taltelin.Storage;
 
 /// <summary>Per-user app preferences.</summary>
 public sealed record UserSettings(
-    string? LastUsedLibraryPath = @"C:\testfotos\",
+    string? LastUsedLibraryPath = null,
     bool UseDemoLibrary = false,
     double SidebarWidth = 228d,
     bool AlwaysChooseLibrary = false,

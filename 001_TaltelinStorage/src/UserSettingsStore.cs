@@ -37,8 +37,9 @@ public sealed class UserSettingsStore : IUserSettingsStore
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(this.path))!);
             // Writing to a .tmp file first and then moving it over the target means an interrupted
-            // write never leaves settings.json truncated.
-            var temporaryFile = this.path + ".tmp";
+            // write never leaves settings.json truncated. Each save has its own .tmp file, so
+            // overlapping saves never write or move the same one.
+            var temporaryFile = this.path + "." + Guid.NewGuid().ToString("N") + ".tmp";
             File.WriteAllText(temporaryFile, JsonSerializer.Serialize(settings));
             File.Move(temporaryFile, this.path, overwrite: true);
             // Demo libraries and blank paths are never registered as the last used library.

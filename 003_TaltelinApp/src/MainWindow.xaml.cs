@@ -531,11 +531,10 @@ public partial class MainWindow : Window
         try
         {
             PhotoList.SelectedItems.Clear();
-            foreach (var photo in selected)
+            // The active item is added first so it becomes the ListBox's primary item and is not
+            // just one of the selected items; setting SelectedItem would deselect the others.
+            foreach (var photo in selected.OrderBy(photo => photo != active))
                 PhotoList.SelectedItems.Add(photo);
-            // The active item is set after the others are added so it becomes the ListBox's
-            // primary item and is not just one of the selected items.
-            PhotoList.SelectedItem = active;
             model.UpdateSelectedPhotos(selected);
         }
         finally

@@ -69,5 +69,8 @@ public class MetadataTests
             (photos["a.jpg"].CapturedAt, photos["a.jpg"].GpsRead, photos["a.jpg"].Latitude, photos["a.jpg"].Longitude, photos["a.jpg"].PixelWidth, photos["a.jpg"].PixelHeight));
         Assert.Equal((null, false, 800, 600),
             (photos["b.jpg"].CapturedAt, photos["b.jpg"].CaptureDateRead, photos["b.jpg"].PixelWidth, photos["b.jpg"].PixelHeight));
+
+        await index.SaveAsync(location.DatabasePath, location.LibraryPath, snapshot with { Photos = [a with { PixelWidth = 0, PixelHeight = 0 }, b] }, default);
+        Assert.Equal(["a.jpg", "b.jpg"], (await index.LoadAsync(location.DatabasePath, location.LibraryPath, default))!.Photos.Select(photo => photo.FileName).Order());
     }
 }

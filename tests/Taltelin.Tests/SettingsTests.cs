@@ -38,6 +38,11 @@ public class SettingsTests
         Assert.Equal(temp.Combine("Lib"), Assert.Single(await new LocalLibraryStore(temp.Combine("App")).ListAsync()).LibraryPath);
         File.WriteAllText(path, "{");
         Assert.Null(store.Load());
+
+        var fresh = new UserSettingsStore(temp.Combine("Fresh/settings.json"));
+        await fresh.SaveAsync(new UserSettings());
+        Assert.Null(fresh.Load()!.LastUsedLibraryPath);
+        Assert.Empty(await new LocalLibraryStore(temp.Combine("Fresh")).ListAsync());
     }
 
     [Fact]

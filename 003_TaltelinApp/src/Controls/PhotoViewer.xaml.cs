@@ -621,6 +621,8 @@ public partial class PhotoViewer : UserControl
           e.Handled = true;
         }
       }
+      // Other keys reach the focused edit control.
+      return;
     }
     else if (e.Key == Key.F5)
     {

@@ -152,7 +152,7 @@ public sealed partial class MainViewModel : ViewModelBase
     public partial string LibraryMessage { get; set; } = "";
 
     [ObservableProperty]
-    public partial string LibraryPath { get; set; } = @"C:\testfotos\";
+    public partial string LibraryPath { get; set; } = "";
     public IReadOnlyList<LibraryScanIssue> ScanDetails { get; private set; } = [];
     public ExportViewModel ExportOptions { get; } = new();
     private Task<bool> displayPreferencesSave = Task.FromResult(true);
