@@ -39,7 +39,7 @@ public sealed class UserSettingsStore : IUserSettingsStore
             // Writing to a .tmp file first and then moving it over the target means an interrupted
             // write never leaves settings.json truncated. Each save has its own .tmp file, so
             // overlapping saves never write or move the same one.
-            var temporaryFile = this.path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+            var temporaryFile = $"{this.path}.tmp-{Guid.NewGuid():N}";
             File.WriteAllText(temporaryFile, JsonSerializer.Serialize(settings));
             File.Move(temporaryFile, this.path, overwrite: true);
             // Demo libraries and blank paths are never registered as the last used library.
