@@ -11,7 +11,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
-using Clipboard = System.Windows.Clipboard;
 
 namespace Taltelin.App;
 
@@ -23,7 +22,7 @@ public partial class MainWindow : Window
     private Rect previousBounds;
     private bool albumInformationUpdateQueued;
     private bool restoringLibrarySelection;
-    private (string ScrollViewer, double Top, double Left)? refreshViewport;
+    private (string TopPhotoPath, double RowOffset, double Left)? refreshViewport;
     private readonly System.Windows.Threading.DispatcherTimer copyFileNameConfirmation = new()
     {
         Interval = TimeSpan.FromMilliseconds(1500)
@@ -64,7 +63,7 @@ public partial class MainWindow : Window
             // button are excluded so its own click handler decides whether the popup opens or
             // closes.
             if (ViewOptionsPopup.IsOpen && !ViewOptionsPanel.IsMouseOver
-                && new Rect(ViewOptionsButton.RenderSize).Contains(e.GetPosition(ViewOptionsButton)) == false)
+                && !new Rect(ViewOptionsButton.RenderSize).Contains(e.GetPosition(ViewOptionsButton)))
                 ViewOptionsPopup.IsOpen = false;
         };
         Deactivated += (_, _) => ViewOptionsPopup.IsOpen = false;
@@ -286,8 +285,8 @@ public partial class MainWindow : Window
         if (!selection.ShowDialog().GetValueOrDefault())
         {
             // Cancelling the first-run chooser leaves no library, so the window closes.
-            if (welcome) 
-                Close(); 
+            if (welcome)
+                Close();
             return;
         }
         if (selection.Model.UseDemoLibrary)
@@ -543,8 +542,8 @@ public partial class MainWindow : Window
         }
         // The viewport is restored only after the selection has been rebuilt, so the saved scroll
         // position is the last one applied.
-        if (refreshViewport is var value && value is not null)
-            grid?.RestoreViewport(value.Value);
+        if (refreshViewport is { } viewport)
+            grid?.RestoreViewport(viewport);
         refreshViewport = null;
     }
 
@@ -554,8 +553,8 @@ public partial class MainWindow : Window
             return grid;
         // This is a depth-first search; it finds nothing until the ListBox template has created
         // the panel.
-        for (var index = 0; index < System.Windows.Media.VisualTreeHelper.GetChildrenCount(parent); index++)
-            if (FindPhotoGrid(System.Windows.Media.VisualTreeHelper.GetChild(parent, index)) is { } found)
+        for (var index = 0; index < VisualTreeHelper.GetChildrenCount(parent); index++)
+            if (FindPhotoGrid(VisualTreeHelper.GetChild(parent, index)) is { } found)
                 return found;
         return null;
     }
@@ -575,7 +574,7 @@ public partial class MainWindow : Window
         if (e.OriginalSource is not DependencyObject source)
             return;
         // If the double-click landed on a button inside an item, the photo is not opened.
-        for (DependencyObject? element = source; element is not null && !ReferenceEquals(element, PhotoList); element = System.Windows.Media.VisualTreeHelper.GetParent(element))
+        for (DependencyObject? element = source; element is not null && !ReferenceEquals(element, PhotoList); element = VisualTreeHelper.GetParent(element))
             if (element is ButtonBase)
                 return;
         // A double-click on the thumbnail/empty area opens the item. Buttons keep

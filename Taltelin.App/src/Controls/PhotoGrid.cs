@@ -64,7 +64,7 @@ public sealed class PhotoGridPanel : VirtualizingPanel, IScrollInfo
     private double offset;
     private Size extent;
     private Size viewport;
-    private (string ScrollViewer, double Top, double Left)? pendingViewport;
+    private (string TopPhotoPath, double RowOffset, double Left)? pendingViewport;
     /// <summary>Photos with a realized container, watched for a new aspect ratio.</summary>
     private readonly HashSet<PhotoViewModel> watched = [];
 
@@ -171,9 +171,9 @@ public sealed class PhotoGridPanel : VirtualizingPanel, IScrollInfo
             var source = ItemsControl.GetItemsOwner(this)?.Items;
             for (var index = 0; index < Layout.Items.Length; index++)
                 if (source![index] is PhotoViewModel photo &&
-                    string.Equals(photo.Model.FilePath, restore.ScrollViewer, StringComparison.OrdinalIgnoreCase))
+                    string.Equals(photo.Model.FilePath, restore.TopPhotoPath, StringComparison.OrdinalIgnoreCase))
                 {
-                    offset = Layout.Rows[RowOfItem(index)].Top + restore.Top;
+                    offset = Layout.Rows[RowOfItem(index)].Top + restore.RowOffset;
                     break;
                 }
         }
@@ -357,7 +357,7 @@ public sealed class PhotoGridPanel : VirtualizingPanel, IScrollInfo
     /// The viewport is kept as the path of the photo at its top and the distance from that photo's
     /// row, so a refresh that moves rows keeps the same photos in view.
     /// </summary>
-    public (string ScrollViewer, double Top, double Left) CaptureViewport()
+    public (string TopPhotoPath, double RowOffset, double Left) CaptureViewport()
     {
         if (Layout.Items.Length == 0 || ItemsControl.GetItemsOwner(this)?.Items is not { } source)
             return ("", offset, 0);
@@ -366,7 +366,7 @@ public sealed class PhotoGridPanel : VirtualizingPanel, IScrollInfo
     }
 
     /// <summary>Applied at the next measure, once the layout of the new items is built.</summary>
-    public void RestoreViewport((string ScrollViewer, double Top, double Left) viewport)
+    public void RestoreViewport((string TopPhotoPath, double RowOffset, double Left) viewport)
     {
         pendingViewport = viewport;
         InvalidateMeasure();

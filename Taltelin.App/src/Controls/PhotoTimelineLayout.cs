@@ -72,7 +72,7 @@ internal sealed class PhotoTimelineLayout
         double total = lengths.Sum();
         double accumulated = 0;
         var albums = new PhotoTimelineMarker[spans.Length];
-        var values = new List<double>();
+        var offsets = new List<double>();
         var positions = new List<double>();
         for (int i = 0; i < spans.Length; i++)
         {
@@ -83,13 +83,13 @@ internal sealed class PhotoTimelineLayout
             // search.
             if (offset < maximum)
             {
-                values.Add(offset);
+                offsets.Add(offset);
                 positions.Add(position);
             }
             accumulated += lengths[i];
         }
         // Closes the table so the furthest offset maps to 1, or to 0 when nothing scrolls.
-        values.Add(maximum);
+        offsets.Add(maximum);
         positions.Add(maximum > 0 ? 1 : 0);
         var years = new List<PhotoTimelineMarker>();
         for (int i = 0; i < albums.Length; i++)
@@ -99,7 +99,7 @@ internal sealed class PhotoTimelineLayout
                 years.Add(albums[i] with { Label = albums[i].Year.ToString(System.Globalization.CultureInfo.InvariantCulture) });
             }
         }
-        return new PhotoTimelineLayout(albums, years.ToArray(), [.. values], [.. positions]);
+        return new PhotoTimelineLayout(albums, years.ToArray(), [.. offsets], [.. positions]);
     }
 
     internal double PositionFromOffset(double offset) => Interpolate(offsets, positions, offset);

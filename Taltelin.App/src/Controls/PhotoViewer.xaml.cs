@@ -57,9 +57,9 @@ public partial class PhotoViewer : UserControl
   private bool displayResolutionUpdateQueued;
   private bool mouseComparisonHeld, shortcutComparisonHeld;
   // Enter and Space held on the focused comparison button show the original.
-  // PERFORMANCE: This keyboard set has at most Enter and Space while comparing.
+  // This keyboard set has at most Enter and Space while comparing.
   private readonly HashSet<Key> comparisonButtonKeys = [];
-  // PERFORMANCE: Comparing every internal layout pass avoids a redundant reposition. Coordinates are still
+  // Comparing every internal layout pass avoids a redundant reposition. Coordinates are still
   // adjusted only while the optional information popover is open.
   private Point lastInfoPosition;
 
@@ -265,7 +265,7 @@ public partial class PhotoViewer : UserControl
   private void OnPanelResizeCompleted(object sender, DragCompletedEventArgs e) =>
     SetPanelWidth(SidePanelColumn.ActualWidth);
 
-  // Resizing and zoom both revise the displayed resolution. PERFORMANCE: Queuing one Render pass coalesces a
+  // Resizing and zoom both revise the displayed resolution. Queuing one Render pass coalesces a
   // burst of resize/fit notifications into a single request.
   private void OnSurfaceViewChanged(object? sender, EventArgs e)
   {

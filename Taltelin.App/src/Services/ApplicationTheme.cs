@@ -48,17 +48,17 @@ public sealed class ApplicationTheme : DependencyObject, IDisposable
          initialized = true;
          // Throws if no merged dictionary comes from Themes/Theme.xaml, so that dictionary must be
          // merged before this call.
-         var resources = Application.Current.Resources.MergedDictionaries.First(dictionary =>
+         var themeDictionary = Application.Current.Resources.MergedDictionaries.First(dictionary =>
             dictionary.Source?.OriginalString.EndsWith("Themes/Theme.xaml", StringComparison.OrdinalIgnoreCase) ==
             true);
          // Takes the first dictionary inside Theme.xaml as the palette, so it must stay first
          // there.
-         palette = resources.MergedDictionaries[0];
-         this.resources = Application.Current.Resources;
-         resources.MergedDictionaries.Remove(palette);
+         palette = themeDictionary.MergedDictionaries[0];
+         resources = Application.Current.Resources;
+         themeDictionary.MergedDictionaries.Remove(palette);
          // The palette moves to the front of the application's own merged dictionaries so Apply
          // can replace it in place. Dictionaries merged later still take precedence over its keys.
-         this.resources.MergedDictionaries.Insert(0, palette);
+         resources.MergedDictionaries.Insert(0, palette);
          SystemEvents.UserPreferenceChanged += SystemPreferenceChanged;
          // The class handler sees the Loaded event of every window, including ones opened later.
          // Their title bar can only be coloured once a handle exists.
@@ -75,11 +75,10 @@ public sealed class ApplicationTheme : DependencyObject, IDisposable
    {
       // An undefined enum value falls back to following the system.
       preference = Enum.IsDefined(theme) ? theme : AppTheme.System;
-      // ReadWindowsDark returns true when the setting is dark, despite these local names.
-      bool appsUseLight = ReadWindowsDark("AppsUseLightTheme"), systemUsesLight = ReadWindowsDark("SystemUsesLightTheme");
-      SetValue(SystemIsDarkProperty, systemUsesLight);
+      bool appsUseDark = ReadWindowsDark("AppsUseLightTheme"), systemUsesDark = ReadWindowsDark("SystemUsesLightTheme");
+      SetValue(SystemIsDarkProperty, systemUsesDark);
       // Dark when chosen explicitly, or when following the system and the apps setting is dark.
-      bool dark = preference == AppTheme.Dark || (preference == AppTheme.System && appsUseLight);
+      bool dark = preference == AppTheme.Dark || (preference == AppTheme.System && appsUseDark);
       SetValue(IsDarkProperty, dark);
       string file = "Colors." + (dark ? "Dark" : "Light") + ".xaml";
 

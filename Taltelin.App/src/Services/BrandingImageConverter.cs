@@ -21,9 +21,9 @@ public sealed class BrandingImageConverter : IValueConverter, IMultiValueConvert
    public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
    {
       // A missing, non-double or non-positive size counts as 32, which selects the big logo.
-      double facePixels = values[0] is double size && size > 0 ? size : 32;
+      double logoSize = values[0] is double size && size > 0 ? size : 32;
       // 24 still counts as small, while 24.5 counts as big.
-      string variant = facePixels <= 24 ? "small" : "big";
+      string variant = logoSize <= 24 ? "small" : "big";
       // Only an explicit false selects light, so an unset theme value shows the dark logo.
       string theme = values[1] is false ? "light" : "dark";
       return Load($"Taltelin_logo_{variant}_{theme}.png");

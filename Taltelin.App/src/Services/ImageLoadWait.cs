@@ -39,9 +39,8 @@ internal static class ImageLoadWait
       }
       else if (!work.IsCompleted)
       {
-         Task completed = work;
          // WhenAny waits for work without rethrowing its exception.
-         await Task.WhenAny(completed).ConfigureAwait(false);
+         await Task.WhenAny(work).ConfigureAwait(false);
       }
       // True also when work faulted, as long as no cancellation was requested.
       return !token.IsCancellationRequested;

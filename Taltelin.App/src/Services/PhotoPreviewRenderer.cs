@@ -76,7 +76,7 @@ internal static class PhotoPreviewRenderer
 }
 
 /// <summary>Reads the export source.</summary>
-internal static class ReadingPreviewRenderer
+internal static class ExportSourceReader
 {
     /// <summary>The photo at full resolution; null when cancelled.</summary>
     public static async Task<BitmapSource?> ReadSourceAsync(Photo photo, CancellationToken token)

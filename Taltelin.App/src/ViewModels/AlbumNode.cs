@@ -9,7 +9,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Taltelin.App.ViewModels;
 
-public sealed partial class AlbumNode : ViewModelBase, System.IDisposable
+public sealed partial class AlbumNode : ViewModelBase, IDisposable
 {
     /// <summary>
     /// Counts a fixed set of photos and reports changes upward as deltas. Edited and located photos

@@ -656,8 +656,7 @@ public sealed partial class MainViewModel : ViewModelBase
 
         IsReadingExif = true;
         exifCancellation = new CancellationTokenSource();
-        var cancellation = exifCancellation;
-        ExifWork = UpgradeExifAsync(pending, exifDatabase, libraryGeneration, cancellation);
+        ExifWork = UpgradeExifAsync(pending, exifDatabase, libraryGeneration, exifCancellation);
     }
 
     private void RefreshExifView(bool sortChanged, bool locationChanged)
@@ -718,7 +717,7 @@ public sealed partial class MainViewModel : ViewModelBase
                         var updates = new ConcurrentBag<(PhotoViewModel, Photo)>();
                         // At most four files are read at the same time.
                         await Parallel.ForEachAsync(requests,
-                            new ParallelOptions { MaxDegreeOfParallelism = 4 },
+                            new ParallelOptions { MaxDegreeOfParallelism = ExifReaderLimit },
                             (request, _) =>
                             {
                                 if (token.IsCancellationRequested)
@@ -1208,16 +1207,13 @@ public sealed partial class MainViewModel : ViewModelBase
         Periods = snapshot.Albums
             .GroupBy(album => album.PeriodStart)
             .OrderByDescending(group => group.Key)
-            .Select(group =>
-            {
-                return new PeriodNode(
-                    group.Key,
-                    group
-                        .OrderByDescending(album => album.Date)
-                        .ThenByDescending(album => album.Name,
-                            StringComparer.CurrentCultureIgnoreCase)
-                        .Select(album => new AlbumNode(album, byAlbum[album])));
-            })
+            .Select(group => new PeriodNode(
+                group.Key,
+                group
+                    .OrderByDescending(album => album.Date)
+                    .ThenByDescending(album => album.Name,
+                        StringComparer.CurrentCultureIgnoreCase)
+                    .Select(album => new AlbumNode(album, byAlbum[album]))))
             .ToArray();
         albumNodes = Periods
             .SelectMany(period => period.Albums)
@@ -1428,7 +1424,7 @@ public sealed partial class MainViewModel : ViewModelBase
 
     private void PhotoChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (sender is not PhotoViewModel photo || e.PropertyName is not ("IsFavorite" or "Edits")) return;
+        if (sender is not PhotoViewModel photo || e.PropertyName is not (nameof(PhotoViewModel.IsFavorite) or nameof(PhotoViewModel.Edits))) return;
         var favoriteChanged = e.PropertyName == nameof(PhotoViewModel.IsFavorite);
         // The metadata carries only the property that changed. The other field stays null, so a
         // save never overwrites it.
@@ -1629,7 +1625,7 @@ public sealed partial class MainViewModel : ViewModelBase
         OnPropertyChanged(nameof(CanRefreshLibrary));
         OnPropertyChanged(nameof(CanUseSelectedPhotoTools));
         RefreshLibraryCommand.NotifyCanExecuteChanged();
-        Viewer.SetLibraryRefreshing(IsWorking);
+        Viewer.SetLibraryBusy(IsWorking);
     }
 
     partial void OnIsOfflineChanged(bool value)
@@ -1682,7 +1678,7 @@ public sealed partial class MainViewModel : ViewModelBase
         OnPropertyChanged(nameof(CanUseSource));
         OnPropertyChanged(nameof(CanUseSelectedPhotoTools));
         RefreshLibraryCommand.NotifyCanExecuteChanged();
-        Viewer.SetLibraryRefreshing(IsWorking);
+        Viewer.SetLibraryBusy(IsWorking);
         foreach (var photo in photos)
             photo.CanModify = !value && !IsOffline;
     }
@@ -1717,7 +1713,7 @@ public sealed partial class MainViewModel : ViewModelBase
         OnPropertyChanged(nameof(CanRefreshLibrary));
         OnPropertyChanged(nameof(CanUseSelectedPhotoTools));
         RefreshLibraryCommand.NotifyCanExecuteChanged();
-        Viewer.SetLibraryRefreshing(IsWorking);
+        Viewer.SetLibraryBusy(IsWorking);
     }
 
     internal async Task<bool> RemoveSelectedMetadataAsync(
@@ -2234,8 +2230,8 @@ public sealed partial class MainViewModel : ViewModelBase
         }
 
         var name = names[^1];
-        // The library settings file is relevant even when the exclusions below would skip it.
-        if (name.Equals(".taltelin.json", StringComparison.OrdinalIgnoreCase))
+        // The photo metadata file is relevant even when the exclusions below would skip it.
+        if (name.Equals(PhotoMetadataStore.FileName, StringComparison.OrdinalIgnoreCase))
             return true;
         if (exclusions.ExcludesFile(name) || exclusions.ExcludesFolder(name))
             return false;

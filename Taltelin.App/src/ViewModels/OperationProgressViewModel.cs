@@ -6,7 +6,13 @@ namespace Taltelin.App.ViewModels;
 public sealed partial class OperationProgressViewModel : ViewModelBase
 {
     private readonly Action? cancel;
-    public OperationProgressViewModel(string title, Action? cancel = null) { this.cancel = cancel; Title = title; Status = "Voorbereiden…"; IsIndeterminate = true; }
+    public OperationProgressViewModel(string title, Action? cancel = null)
+    {
+        this.cancel = cancel;
+        Title = title;
+        Status = "Voorbereiden…";
+        IsIndeterminate = true;
+    }
 
     public string Title { get; }
     public bool HasCancellation => cancel is not null;

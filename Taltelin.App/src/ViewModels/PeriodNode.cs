@@ -6,7 +6,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Taltelin.App.ViewModels;
 
-public sealed partial class PeriodNode : ViewModelBase, System.IDisposable
+public sealed partial class PeriodNode : ViewModelBase, IDisposable
 {
     /// <summary>
     /// Running totals are adjusted by album deltas rather than summed again.

@@ -123,7 +123,7 @@ public sealed record PhotoInformation
             // back to unavailable.
             var value = string.Join(
                 " ",
-                new[] { make, model }.Where(value => !string.IsNullOrWhiteSpace(value)));
+                new[] { make, model }.Where(part => !string.IsNullOrWhiteSpace(part)));
             return value.Length > 0 ? value : unavailable;
         }
     }
@@ -215,11 +215,9 @@ public sealed record PhotoInformation
     /// <summary>Bouwt de informatie van een foto (bronbestand, bestand-info en EXIF).</summary>
     internal static PhotoInformation ForPhoto(Photo photo)
     {
-        var isLocalFile = !photo.SourceUri.StartsWith("pack:", StringComparison.OrdinalIgnoreCase);
-
         return new PhotoInformation(photo.FileName, photo.Album.Name, photo.FilePath)
         {
-            IsLocalFile = isLocalFile,
+            IsLocalFile = !photo.SourceUri.StartsWith("pack:", StringComparison.OrdinalIgnoreCase),
             FileSize = photo.FileSize,
             PixelWidth = photo.PixelWidth,
             PixelHeight = photo.PixelHeight,

@@ -9,7 +9,7 @@ namespace Taltelin.App.ViewModels;
 
 public sealed partial class PhotoViewModel : ViewModelBase
 {
-    private static readonly ThumbnailImageLoader DefaultThumbnails = new(null);
+    private static readonly ThumbnailImageLoader DefaultThumbnails = new();
     /// <summary>
     /// Shared by all photos, so at most two edited thumbnails render at once across the whole
     /// library.
@@ -43,8 +43,8 @@ public sealed partial class PhotoViewModel : ViewModelBase
         PixelWidth = model.PixelWidth;
         PixelHeight = model.PixelHeight;
         // True only when both dimensions are positive.
-        HasReadDetails = model.PixelWidth is > 0 and var width
-            && model.PixelHeight is > 0 and var height;
+        HasReadDetails = model.PixelWidth is > 0
+            && model.PixelHeight is > 0;
         capturedAt = model.CapturedAt;
         CaptureDateRead = model.CaptureDateRead;
         Latitude = model.HasLocation ? model.Latitude : null;

@@ -33,7 +33,7 @@ public sealed partial class ViewerViewModel : ViewModelBase
     private ImageSource? rendered;
     private int requestedEdge;
     private bool informationRequested;
-    private bool libraryRefreshing;
+    private bool libraryBusy;
     /// <summary>
     /// The pending edits while editing, null otherwise.
     /// </summary>
@@ -327,13 +327,13 @@ public sealed partial class ViewerViewModel : ViewModelBase
     /// <summary>
     /// Blocks editing, reloading and favourite changes while the library is busy.
     /// </summary>
-    public void SetLibraryRefreshing(bool refreshing)
+    public void SetLibraryBusy(bool busy)
     {
-        libraryRefreshing = refreshing;
+        libraryBusy = busy;
         UpdateCommands();
     }
 
-    // CanModify can return after SetLibraryRefreshing(false) (an export ends that way), so it is followed too.
+    // CanModify can return after SetLibraryBusy(false) (an export ends that way), so it is followed too.
     partial void OnCurrentPhotoChanged(PhotoViewModel? oldValue, PhotoViewModel? newValue)
     {
         if (oldValue is not null) oldValue.PropertyChanged -= CurrentPhotoChanged;
@@ -414,7 +414,7 @@ public sealed partial class ViewerViewModel : ViewModelBase
         IsEditing = true;
     }
 
-    private bool CanToggleEdit() => IsEditing || CurrentPhoto is { CanModify: true } && !libraryRefreshing;
+    private bool CanToggleEdit() => IsEditing || CurrentPhoto is { CanModify: true } && !libraryBusy;
 
     [RelayCommand(CanExecute = nameof(CanReload))]
     private void Reload()
@@ -426,7 +426,7 @@ public sealed partial class ViewerViewModel : ViewModelBase
         _ = ShowAsync(photo);
     }
 
-    private bool CanReload() => CurrentPhoto is not null && !IsEditing && !libraryRefreshing;
+    private bool CanReload() => CurrentPhoto is not null && !IsEditing && !libraryBusy;
 
     [RelayCommand(CanExecute = nameof(CanToggleFavorite))]
     private void ToggleFavorite()
@@ -435,7 +435,7 @@ public sealed partial class ViewerViewModel : ViewModelBase
         if (CanToggleFavorite()) CurrentPhoto!.IsFavorite = !CurrentPhoto.IsFavorite;
     }
 
-    private bool CanToggleFavorite() => CurrentPhoto is { CanModify: true } && !libraryRefreshing;
+    private bool CanToggleFavorite() => CurrentPhoto is { CanModify: true } && !libraryBusy;
 
     /// <summary>
     /// Hands the session to the photo; MainViewModel.PhotoChanged then saves it.

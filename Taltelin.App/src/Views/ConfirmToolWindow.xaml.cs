@@ -24,13 +24,12 @@ public partial class ConfirmToolWindow : Window
             return;
 
         // Owned by this window so the details stay above the confirmation.
-        MessageDetailsWindow window = new(new MessageDetailsViewModel(
+        new MessageDetailsWindow(new MessageDetailsViewModel(
             model.Title,
             "Overzicht van de geselecteerde foto's en de uit te voeren actie.",
             model.Details))
         {
             Owner = this
-        };
-        window.ShowDialog();
+        }.ShowDialog();
     }
 }

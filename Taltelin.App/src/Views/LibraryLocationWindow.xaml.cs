@@ -134,7 +134,7 @@ public partial class LibraryLocationWindow : Window
     private void LibraryList_OnKeyDown(object sender, KeyEventArgs e)
     {
         // Enter on a button is left to that button.
-        if (e.Key == Key.Enter && !(e.OriginalSource is ButtonBase) && Model.CanOpen)
+        if (e.Key == Key.Enter && e.OriginalSource is not ButtonBase && Model.CanOpen)
         {
             e.Handled = true;
             DialogResult = true;
