@@ -32,7 +32,7 @@ public sealed class LibraryCatalog(
         var location = await storage.RegisterAsync(root).ConfigureAwait(false);
         LibrarySnapshot? previous = null;
 
-        var incrementalError = default(Exception?);
+        Exception? incrementalError = null;
         if (!refresh)
         {
             await metadataGate.WaitAsync(token).ConfigureAwait(false);
@@ -226,19 +226,19 @@ public sealed class LibraryCatalog(
                     token.ThrowIfCancellationRequested();
                     try
                     {
-                        var merged = store.ReadExistingMetadata(folder.Key, token);
+                        var fileMetadata = store.ReadExistingMetadata(folder.Key, token);
                         // A missing file leaves the index values as they are. Only the first
                         // message is kept.
-                        if (merged is null)
+                        if (fileMetadata is null)
                         {
                             if (folder.Any(photo => photo.IsFavorite || photo.Edits != PhotoEditSettings.Original) && message is null)
-                                message = $"Het metadata-bestand ontbreekt: {Path.Combine(folder.Key, ".taltelin.json")}. De bestaande favorieten en bewerkingen zijn behouden.";
+                                message = $"Het metadata-bestand ontbreekt: {Path.Combine(folder.Key, PhotoMetadataStore.FileName)}. De bestaande favorieten en bewerkingen zijn behouden.";
                             continue;
                         }
                         foreach (var photo in folder)
                         {
                             token.ThrowIfCancellationRequested();
-                            merged.TryGetValue(photo.FileName, out var saved);
+                            fileMetadata.TryGetValue(photo.FileName, out var saved);
                             // A photo absent from the file counts as not favourite with original
                             // edits.
                             var desired = new PhotoMetadata(saved?.IsFavorite == true, saved?.Edits ?? PhotoEditSettings.Original);

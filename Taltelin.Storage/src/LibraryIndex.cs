@@ -39,7 +39,10 @@ public sealed partial class LibraryIndex
     {
         // ExecuteNonQuery runs every statement in the text, which the multi-statement scripts rely
         // on.
-        using var command = connection.CreateCommand(); command.Transaction = transaction; command.CommandText = sql; command.ExecuteNonQuery();
+        using var command = connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = sql;
+        command.ExecuteNonQuery();
     }
 
     public Task<LibrarySnapshot?> LoadAsync(string databasePath, string libraryPath, CancellationToken token) =>
@@ -176,7 +179,9 @@ public sealed partial class LibraryIndex
                     command.CommandText = change.Value.IsFavorite.GetValueOrDefault() || edits is not null
                         ? "INSERT INTO PhotoEdits(PhotoPath,IsFavorite,EditsJson) SELECT Path,$favorite,$edits FROM Photos WHERE Path=$path\r\nON CONFLICT(PhotoPath) DO UPDATE SET IsFavorite=excluded.IsFavorite,EditsJson=excluded.EditsJson"
                         : "DELETE FROM PhotoEdits WHERE PhotoPath=$path";
-                    command.Parameters[0].Value = change.Key; command.Parameters[1].Value = change.Value.IsFavorite.Value; command.Parameters[2].Value = (object?)edits ?? DBNull.Value;
+                    command.Parameters[0].Value = change.Key;
+                    command.Parameters[1].Value = change.Value.IsFavorite.Value;
+                    command.Parameters[2].Value = (object?)edits ?? DBNull.Value;
                     command.ExecuteNonQuery();
                 }
                 token.ThrowIfCancellationRequested();
@@ -188,7 +193,7 @@ public sealed partial class LibraryIndex
 
     // Every current index value is verified before replacement, so a
     // concurrently newer index edit is never overwritten.
-    internal Task<IReadOnlyDictionary<string, PhotoMetadata>> RepairPhotoEditsAsync(string databasePath, IReadOnlyList<(Photo Current, PhotoMetadata JournalValue)> changes, CancellationToken token) =>
+    internal Task<IReadOnlyDictionary<string, PhotoMetadata>> RepairPhotoEditsAsync(string databasePath, IReadOnlyList<(Photo Current, PhotoMetadata Desired)> changes, CancellationToken token) =>
         Task.Run(async () =>
         {
             await writeGate.WaitAsync(token).ConfigureAwait(false);
@@ -203,12 +208,13 @@ public sealed partial class LibraryIndex
                 read.CommandText = "SELECT COALESCE(e.IsFavorite,0),e.EditsJson FROM Photos p\r\nLEFT JOIN PhotoEdits e ON e.PhotoPath=p.Path WHERE p.Path=$path";
                 _ = read.Parameters.Add(new SqliteParameter("$path", null));
                 read.Prepare();
-                using var write = connection.CreateCommand(); write.Transaction = transaction;
+                using var write = connection.CreateCommand();
+                write.Transaction = transaction;
                 foreach (var name in new[] { "$path", "$favorite", "$edits" })
                     _ = write.Parameters.Add(new SqliteParameter(name, null));
                 // Case-insensitive to match the NOCASE collation on Path.
                 var replaced = new Dictionary<string, PhotoMetadata>(StringComparer.OrdinalIgnoreCase);
-                foreach (var (current, journalValue) in changes)
+                foreach (var (current, desired) in changes)
                 {
                     token.ThrowIfCancellationRequested();
                     read.Parameters[0].Value = current.FilePath;
@@ -220,22 +226,22 @@ public sealed partial class LibraryIndex
                         actual = new PhotoMetadata(reader.GetBoolean(0), PhotoEditsJson.Deserialize(reader.IsDBNull(1) ? null : reader.GetString(1)));
                     }
 
-                    // The journal value is written only if the index still holds what the caller
+                    // The desired value is written only if the index still holds what the caller
                     // last saw. Otherwise the index value wins and is reported back instead.
                     if (actual != new PhotoMetadata(current.IsFavorite, current.Edits))
                     {
                         replaced[current.FilePath] = actual;
                         continue;
                     }
-                    var json = PhotoEditsJson.Serialize(journalValue.Edits);
-                    write.CommandText = journalValue.IsFavorite.GetValueOrDefault() || json is not null
+                    var json = PhotoEditsJson.Serialize(desired.Edits);
+                    write.CommandText = desired.IsFavorite.GetValueOrDefault() || json is not null
                         ? "INSERT INTO PhotoEdits(PhotoPath,IsFavorite,EditsJson) VALUES($path,$favorite,$edits)\r\nON CONFLICT(PhotoPath) DO UPDATE SET IsFavorite=excluded.IsFavorite,EditsJson=excluded.EditsJson"
                         : "DELETE FROM PhotoEdits WHERE PhotoPath=$path";
                     write.Parameters[0].Value = current.FilePath;
-                    write.Parameters[1].Value = journalValue.IsFavorite!.Value;
+                    write.Parameters[1].Value = desired.IsFavorite!.Value;
                     write.Parameters[2].Value = (object?)json ?? DBNull.Value;
                     write.ExecuteNonQuery();
-                    replaced[current.FilePath] = journalValue;
+                    replaced[current.FilePath] = desired;
                 }
 
                 token.ThrowIfCancellationRequested();

@@ -67,83 +67,83 @@ public sealed partial class PhotoMetadataStore
         }
         return Task.Run<IReadOnlyDictionary<string, PhotoMetadata>>(async () =>
         {
-        var path = Path.Combine(directory, FileName);
-        // The lock file is held for the whole read, merge, write and afterSave. Disposing it
-        // deletes the lock file.
-        using var writeLock = await LockAsync(path + ".lock", token).ConfigureAwait(false);
-        var (original, root) = Read(path, token);
-        var index = (JsonObject)root["photos"]!;
-        // Maps any casing to the stored key, so a change for "IMG_1.jpg" updates an existing
-        // "img_1.JPG" entry instead of adding a second one.
-        var keys = index.ToDictionary(item => item.Key, item => item.Key, StringComparer.OrdinalIgnoreCase);
-        var saved = new Dictionary<string, PhotoMetadata>(StringComparer.OrdinalIgnoreCase);
-        foreach (var change in snapshot)
-        {
-            var photoName = keys.GetValueOrDefault(change.Key, change.Key);
-            var metadata = index[photoName] as JsonObject ?? [];
-            // A null IsFavorite leaves the stored flag untouched, and false removes the flag
-            // instead of writing false.
-            if (change.Value.IsFavorite is { } favorite)
+            var path = Path.Combine(directory, FileName);
+            // The lock file is held for the whole read, merge, write and afterSave. Disposing it
+            // deletes the lock file.
+            using var writeLock = await LockAsync(path + ".lock", token).ConfigureAwait(false);
+            var (original, root) = Read(path, token);
+            var photos = (JsonObject)root["photos"]!;
+            // Maps any casing to the stored key, so a change for "IMG_1.jpg" updates an existing
+            // "img_1.JPG" entry instead of adding a second one.
+            var keys = photos.ToDictionary(item => item.Key, item => item.Key, StringComparer.OrdinalIgnoreCase);
+            var saved = new Dictionary<string, PhotoMetadata>(StringComparer.OrdinalIgnoreCase);
+            foreach (var change in snapshot)
             {
-                if (favorite) metadata["favorite"] = true;
-                else metadata.Remove("favorite");
+                var photoName = keys.GetValueOrDefault(change.Key, change.Key);
+                var metadata = photos[photoName] as JsonObject ?? [];
+                // A null IsFavorite leaves the stored flag untouched, and false removes the flag
+                // instead of writing false.
+                if (change.Value.IsFavorite is { } favorite)
+                {
+                    if (favorite) metadata["favorite"] = true;
+                    else metadata.Remove("favorite");
+                }
+                if (change.Value.Edits is { } edits)
+                {
+                    var storedEdits = metadata["edits"] as JsonObject ?? [];
+                    PhotoEditsJson.Update(storedEdits, edits);
+                    if (storedEdits.Count == 0) metadata.Remove("edits");
+                    else if (storedEdits.Parent is null) metadata["edits"] = storedEdits;
+                }
+                // Edits equal to the original settings are stripped and an explicit null "edits" is
+                // dropped, so a reset photo carries no edit block.
+                if (metadata["edits"] is JsonObject current && PhotoEditsJson.Read(current) == PhotoEditSettings.Original)
+                {
+                    PhotoEditsJson.Update(current, PhotoEditSettings.Original);
+                    if (current.Count == 0) metadata.Remove("edits");
+                }
+                else if (metadata.TryGetPropertyValue("edits", out var storedNode) && storedNode is null) metadata.Remove("edits");
+                if (metadata["favorite"]?.GetValue<bool>() == false) metadata.Remove("favorite");
+                // Records the normalized result even when the entry is removed just below.
+                saved[change.Key] = Metadata(metadata);
+                // Entries left empty are removed, and a new entry is only attached once it has
+                // content.
+                if (metadata.Count == 0) photos.Remove(photoName);
+                else if (metadata.Parent is null) photos[photoName] = metadata;
             }
-            if (change.Value.Edits is { } edits)
+            // The index is keyed by full path, so afterSave gets the saved metadata by path.
+            var savedPaths = saved.ToDictionary(item => Path.Combine(directory, item.Key), item => item.Value, StringComparer.OrdinalIgnoreCase);
+            // With no file and nothing to store, no file is created, though afterSave still runs.
+            if (original is null && photos.Count == 0)
             {
-                var storedEdits = metadata["edits"] as JsonObject ?? [];
-                PhotoEditsJson.Update(storedEdits, edits);
-                if (storedEdits.Count == 0) metadata.Remove("edits");
-                else if (storedEdits.Parent is null) metadata["edits"] = storedEdits;
+                if (afterSave is not null) await afterSave(savedPaths, token).ConfigureAwait(false);
+                return saved;
             }
-            // Edits equal to the original settings are stripped and an explicit null "edits" is
-            // dropped, so a reset photo carries no edit block.
-            if (metadata["edits"] is JsonObject current && PhotoEditsJson.Read(current) == PhotoEditSettings.Original)
+            // A unique sibling name keeps the final Move or Replace on the same volume.
+            var temporary = path + ".tmp-" + Guid.NewGuid().ToString("N");
+            try
             {
-                PhotoEditsJson.Update(current, PhotoEditSettings.Original);
-                if (current.Count == 0) metadata.Remove("edits");
+                using (var stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+                {
+                    JsonSerializer.Serialize(stream, root, jsonOptions);
+                    // Flushing to disk before the swap keeps a crash from leaving a partially written
+                    // file in place of the old one.
+                    stream.Flush(true);
+                }
+                token.ThrowIfCancellationRequested();
+                // Any change since the first read, including the file appearing or vanishing, aborts
+                // the save, because the lock only excludes writers that also take it.
+                var current = Read(path, token).Original;
+                if (!(original is null ? current is null : current is not null && original.AsSpan().SequenceEqual(current)))
+                    throw new IOException("Het JSON-bestand is tijdens het opslaan gewijzigd. Probeer de fotometadata opnieuw op te slaan.");
+                // Move without overwrite fails if a file appeared meanwhile, and Replace requires the
+                // file to exist.
+                if (original is null) File.Move(temporary, path, false);
+                else File.Replace(temporary, path, null);
             }
-            else if (metadata.TryGetPropertyValue("edits", out var storedNode) && storedNode is null) metadata.Remove("edits");
-            if (metadata["favorite"]?.GetValue<bool>() == false) metadata.Remove("favorite");
-            // Records the normalized result even when the entry is removed just below.
-            saved[change.Key] = Metadata(metadata);
-            // Entries left empty are removed, and a new entry is only attached once it has
-            // content.
-            if (metadata.Count == 0) index.Remove(photoName);
-            else if (metadata.Parent is null) index[photoName] = metadata;
-        }
-        // The index is keyed by full path, so afterSave gets the saved metadata by path.
-        var savedPaths = saved.ToDictionary(item => Path.Combine(directory, item.Key), item => item.Value, StringComparer.OrdinalIgnoreCase);
-        // With no file and nothing to store, no file is created, though afterSave still runs.
-        if (original is null && index.Count == 0)
-        {
+            finally { if (File.Exists(temporary)) File.Delete(temporary); }
             if (afterSave is not null) await afterSave(savedPaths, token).ConfigureAwait(false);
             return saved;
-        }
-        // A unique sibling name keeps the final Move or Replace on the same volume.
-        var temporary = path + ".tmp-" + Guid.NewGuid().ToString("N");
-        try
-        {
-            using (var stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-            {
-                JsonSerializer.Serialize(stream, root, jsonOptions);
-                // Flushing to disk before the swap keeps a crash from leaving a partially written
-                // file in place of the old one.
-                stream.Flush(true);
-            }
-            token.ThrowIfCancellationRequested();
-            // Any change since the first read, including the file appearing or vanishing, aborts
-            // the save, because the lock only excludes writers that also take it.
-            var current = Read(path, token).Item1;
-            if (!(original is null ? current is null : current is not null && original.AsSpan().SequenceEqual(current)))
-                throw new IOException("Het JSON-bestand is tijdens het opslaan gewijzigd. Probeer de fotometadata opnieuw op te slaan.");
-            // Move without overwrite fails if a file appeared meanwhile, and Replace requires the
-            // file to exist.
-            if (original is null) File.Move(temporary, path, false);
-            else File.Replace(temporary, path, null);
-        }
-        finally { if (File.Exists(temporary)) File.Delete(temporary); }
-        if (afterSave is not null) await afterSave(savedPaths, token).ConfigureAwait(false);
-        return saved;
         }, token);
     }
 
@@ -176,7 +176,7 @@ public sealed partial class PhotoMetadataStore
     /// A missing favourite flag reads as false.
     /// </summary>
     private static PhotoMetadata Metadata(JsonObject metadata) =>
-        new((metadata["favorite"]?.GetValue<bool>() ?? false), PhotoEditsJson.Read(metadata["edits"]));
+        new(metadata["favorite"]?.GetValue<bool>() ?? false, PhotoEditsJson.Read(metadata["edits"]));
 
     private static void ValidateName(string name)
     {

@@ -9,7 +9,7 @@ namespace Taltelin.Storage;
 /// </summary>
 internal sealed class ThumbnailCacheLifetime
 {
-    private static readonly ConcurrentDictionary<string,ThumbnailCacheLifetime> caches =
+    private static readonly ConcurrentDictionary<string, ThumbnailCacheLifetime> caches =
         new(StringComparer.OrdinalIgnoreCase);
     private readonly string path;
     private readonly object sync = new();

@@ -56,12 +56,12 @@ public static class CropGeometry
         var movesBottom = handle is CropHandle.Bottom or CropHandle.BottomLeft or CropHandle.BottomRight or CropHandle.None;
         // The minimum size never exceeds the current size, so a crop that is already tiny is not
         // forced to grow.
-        var min = Math.Min(.02, crop.Width);
-        var minVertical = Math.Min(.02, crop.Height);
-        var left = movesLeft ? Math.Clamp(crop.X + dx, 0, crop.X + crop.Width - min) : crop.X;
-        var right = movesRight ? Math.Clamp(crop.X + crop.Width + dx, crop.X + min, 1) : crop.X + crop.Width;
-        var top = movesTop ? Math.Clamp(crop.Y + dy, 0, crop.Y + crop.Height - minVertical) : crop.Y;
-        var bottom = movesBottom ? Math.Clamp(crop.Y + crop.Height + dy, crop.Y + minVertical, 1) : crop.Y + crop.Height;
+        var minWidth = Math.Min(.02, crop.Width);
+        var minHeight = Math.Min(.02, crop.Height);
+        var left = movesLeft ? Math.Clamp(crop.X + dx, 0, crop.X + crop.Width - minWidth) : crop.X;
+        var right = movesRight ? Math.Clamp(crop.X + crop.Width + dx, crop.X + minWidth, 1) : crop.X + crop.Width;
+        var top = movesTop ? Math.Clamp(crop.Y + dy, 0, crop.Y + crop.Height - minHeight) : crop.Y;
+        var bottom = movesBottom ? Math.Clamp(crop.Y + crop.Height + dy, crop.Y + minHeight, 1) : crop.Y + crop.Height;
         if (ratio <= 0) return new(left, top, right - left, bottom - top);
         var anchorX = movesLeft ? crop.X + crop.Width : movesRight ? crop.X : crop.X + crop.Width / 2;
         var anchorY = movesTop ? crop.Y + crop.Height : movesBottom ? crop.Y : crop.Y + crop.Height / 2;

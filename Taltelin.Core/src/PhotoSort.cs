@@ -1,6 +1,6 @@
 namespace Taltelin.Core.Models;
 
-/// <summary>Sort field for {PhotoSortDescriptor}.</summary>
+/// <summary>The field photos are sorted by.</summary>
 public enum PhotoSortField { Date, FileName }
-/// <summary>Direction for {PhotoSortDescriptor}.</summary>
+/// <summary>The direction of a sort.</summary>
 public enum PhotoSortDirection { Ascending, Descending }
